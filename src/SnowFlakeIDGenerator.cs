@@ -18,7 +18,7 @@ namespace Garretor.Distributed.ID
         public long WorkerId { get; protected set; }
         public byte MaxDatacenterId { get; }
         public byte MaxWorkerId { get; }
-        public byte MaxSequence { get; }
+        public long MaxSequence { get; }
         long _sequence = 0L;
         long _lastTimestamp = -1L;
         readonly int _workerIdShift;
@@ -62,6 +62,7 @@ namespace Garretor.Distributed.ID
             _timestampLeftShift = _sequenceBits + _workerIdBits + _datacenterIdBits;
             //生成序列的掩码,这里为4095 (0b111111111111=0xfff=4095)
             _sequenceMask = -1L ^ (-1L << _sequenceBits);
+            MaxSequence = _sequenceMask;
             WorkerId = workerId;
             DatacenterId = datacenterId;
             // Range checks run after the shifts are known. With 3-bit IDs the maximum is 7.

@@ -1,0 +1,7 @@
+namespace Garretor.Distributed.ID
+{
+    public interface IIDGenerator<T>
+    {
+        T NextId();
+    }
+}
