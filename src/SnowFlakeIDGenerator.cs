@@ -49,7 +49,7 @@ namespace Garretor.Distributed.ID
             _workerIdBits = workerIdBits;
             // One bit is left for the sign so that IDs stay positive. With the defaults, 63 - 41 -
             // 5 - 5 = 12 sequence bits; with 43 timestamp bits it drops to 10.
-            _sequenceBits = (int)(63 - _dateTimeBits - datacenterIdBits - workerIdBits);
+            _sequenceBits = 63 - _dateTimeBits - datacenterIdBits - workerIdBits;
             //最大数据中心位数量
             MaxDatacenterId = (byte)(-1L ^ (-1L << _datacenterIdBits));
             //最大机器位数量
