@@ -26,7 +26,7 @@ namespace Garretor.Distributed.ID
         readonly int _timestampLeftShift;
         readonly long _sequenceMask;
         readonly object _lock = new object();
-        #endregion;
+        #endregion
         public SnowFlakeIDGenerator(byte workerId,
             byte datacenterId = 0,
             //datacenter 位长
